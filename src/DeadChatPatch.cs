@@ -39,7 +39,7 @@ namespace QuotaRevive
                     replaced++;
                     // Labels and exception blocks move to the call, so branches that jumped to the
                     // field load still land here.
-                    yield return new CodeInstruction(OpCodes.Call, repl) { labels = ins.labels, blocks = ins.blocks };
+                    yield return new CodeInstruction(OpCodes.Call, repl).MoveLabelsFrom(ins).MoveBlocksFrom(ins);
                     continue;
                 }
                 yield return ins;

@@ -86,7 +86,7 @@ internal sealed partial class HostController
     private void RebuildTimeTrigger()
     {
         if (Settings.Mode.Value != ReviveMode.AfterTimeOnPlanet
-            || Settings.TimeBasisEntry.Value != TimeBasis.TimeSinceShipLanded
+            || Settings.TimeBasisEntry.Value != TimeBasis.SinceLanding
             || !lastLanded)
         {
             timeTrigger = null;
@@ -108,7 +108,7 @@ internal sealed partial class HostController
     private void TickTime(bool landed)
     {
         if (!landed) return;
-        if (Settings.TimeBasisEntry.Value == TimeBasis.TimeSinceShipLanded)
+        if (Settings.TimeBasisEntry.Value == TimeBasis.SinceLanding)
         {
             if (timeTrigger == null) RebuildTimeTrigger();
             if (timeTrigger != null && timeTrigger.Poll(ElapsedSince(landedReal, landedDayTime)))

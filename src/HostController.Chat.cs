@@ -97,7 +97,7 @@ internal sealed partial class HostController
             RequestRevive(new List<int> { targetId }, reason);
             return;
         }
-        if (sender.isPlayerDead && Settings.VoteWho.Value == WhoCanVote.AlivePlayers)
+        if (sender.isPlayerDead && Settings.VoteWho.Value == WhoCanVote.AliveOnly)
         {
             Chat(Fmt(Settings.MsgRequesterDead, "requester", senderName));
             return;
