@@ -299,6 +299,7 @@ namespace QuotaRevive
             header.text = model.Header;
             header.color = voting ? TextColor : (model.ResultPassed ? Green : Orange);
             barRoot.SetActive(voting);
+            timer.gameObject.SetActive(voting);
             countsRoot.SetActive(voting);
             buttonsRoot.SetActive(voting);
             hintRoot.SetActive(voting && model.CanVote);

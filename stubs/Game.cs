@@ -49,6 +49,7 @@ namespace GameNetcodeStuff
             isPlayerDead = true;
             isPlayerControlled = false;
             health = 0;
+            sprintMeter = 0f;
             isInHangarShipRoom = false;
             sor.livingPlayers--;
             sor.allPlayersDead = sor.livingPlayers <= 0;
@@ -68,6 +69,12 @@ namespace GameNetcodeStuff
         }
 
         public void TeleportPlayer(Vector3 pos) => transform.position = pos;
+
+        /// <summary>Fear: a living player on a moon grows more insane, one level a second.</summary>
+        private void Update()
+        {
+            if (isPlayerControlled && !isPlayerDead && StartOfRound.Instance.shipHasLanded) insanityLevel += Time.deltaTime;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Emote1_performed(InputAction.CallbackContext context) => Emote(1);
