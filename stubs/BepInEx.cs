@@ -18,8 +18,7 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; Version = version; }
+        public BepInPlugin(string guid, string name, string version) { GUID = guid; Name = name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -36,10 +35,7 @@ namespace BepInEx
         public static string ConfigPath { get; set; } = Path.Combine("BepInEx", "config");
     }
 
-    public sealed class PluginInfo
-    {
-        public BepInPlugin Metadata { get; set; }
-    }
+    public sealed class PluginInfo { }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
@@ -180,7 +176,6 @@ namespace BepInEx.Configuration
 
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
         public IEnumerable<ConfigEntryBase> Values => entries;
-        public string ConfigFilePath => path;
 
         public ConfigFile(string configPath, bool saveOnInit)
         {

@@ -213,7 +213,6 @@ public class StartOfRound : NetworkBehaviour
         AssignOwners();
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void LandShip()
     {
         if (!inShipPhase) return;
@@ -224,7 +223,6 @@ public class StartOfRound : NetworkBehaviour
     }
 
     /// <summary>Take-off and the end of the day: penalty, the game's revive, then the deadline.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipLeave()
     {
         if (inShipPhase) return;

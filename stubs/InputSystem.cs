@@ -13,10 +13,7 @@ namespace UnityEngine.InputSystem
         Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
     }
 
-    public class InputControl
-    {
-        public string name { get; internal set; }
-    }
+    public class InputControl { }
 
     public class ButtonControl : InputControl
     {
@@ -43,7 +40,7 @@ namespace UnityEngine.InputSystem
         {
             get
             {
-                if (!keys.TryGetValue(key, out var k)) keys[key] = k = new KeyControl { name = key.ToString() };
+                if (!keys.TryGetValue(key, out var k)) keys[key] = k = new KeyControl();
                 return k;
             }
         }
@@ -51,8 +48,8 @@ namespace UnityEngine.InputSystem
 
     public sealed class DpadControl : InputControl
     {
-        public ButtonControl left { get; } = new ButtonControl { name = "left" };
-        public ButtonControl right { get; } = new ButtonControl { name = "right" };
+        public ButtonControl left { get; } = new ButtonControl();
+        public ButtonControl right { get; } = new ButtonControl();
     }
 
     public sealed class Gamepad

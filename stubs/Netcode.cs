@@ -141,7 +141,6 @@ namespace Unity.Netcode
 
         public bool IsServer { get; private set; }
         public bool IsHost => IsServer;
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
@@ -167,7 +166,7 @@ namespace Unity.Netcode
         {
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
-            IsServer = IsClient = IsListening = true;
+            IsServer = IsListening = true;
             LocalClientId = ServerClientId;
             CustomMessagingManager = new CustomMessagingManager(this);
             connected.Add(ServerClientId);
@@ -185,7 +184,7 @@ namespace Unity.Netcode
             var (_, idBytes) = ReadFrame(stream);
             LocalClientId = BitConverter.ToUInt64(idBytes, 0);
             streams[ServerClientId] = stream;
-            IsClient = IsListening = true;
+            IsListening = true;
             CustomMessagingManager = new CustomMessagingManager(this);
             connected.Add(LocalClientId);
             new Thread(() => ReadLoop(ServerClientId, stream)) { IsBackground = true }.Start();
@@ -193,7 +192,7 @@ namespace Unity.Netcode
 
         public void Shutdown()
         {
-            IsListening = IsServer = IsClient = false;
+            IsListening = IsServer = false;
             listener?.Stop();
             foreach (var s in streams.Values) s.Close();
             streams.Clear();
