@@ -28,7 +28,6 @@ namespace GameNetcodeStuff
         public bool isInsideFactory;
         public bool isInHangarShipRoom = true;
         public bool isTypingChat, inTerminalMenu, inSpecialMenu, disableLookInput;
-        public bool performingEmote;
         public DeadBodyInfo deadBody;
         public PlayerControllerB spectatedPlayerScript;
         public GrabbableObject currentlyHeldObjectServer;
@@ -82,11 +81,7 @@ namespace GameNetcodeStuff
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Emote2_performed(InputAction.CallbackContext context) => Emote(2);
 
-        private void Emote(int number)
-        {
-            performingEmote = true;
-            Console.WriteLine($"[game] {playerUsername} performs emote {number}.");
-        }
+        private void Emote(int number) => Console.WriteLine($"[game] {playerUsername} performs emote {number}.");
     }
 }
 
