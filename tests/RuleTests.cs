@@ -119,6 +119,8 @@ namespace QuotaRevive.Tests
             Assert.Equal(new[] { false, true, false }, new[] { 2.9, 3, 100 }.Select(once.Poll));
             var repeat = new TimeTrigger(3, 2);
             Assert.Equal(new[] { true, false, true, true }, new[] { 3, 4.9, 5, 7 }.Select(repeat.Poll));
+            var late = new TimeTrigger(3, 2);
+            Assert.Equal(new[] { true, false, true }, new[] { 8.5, 8.9, 9 }.Select(late.Poll));
 
             var q = new QuotaWatcher();
             Assert.Equal(new[] { false, true, false, false, true }, new[] { (130, 100), (130, 130), (130, 200), (230, 0), (230, 230) }.Select(x => q.Update(x.Item1, x.Item2)));

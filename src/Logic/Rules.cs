@@ -49,7 +49,8 @@ namespace QuotaRevive.Logic
         public bool Poll(double elapsed)
         {
             if (elapsed < next) return false;
-            next = repeatEvery > 0 ? next + repeatEvery : double.PositiveInfinity;
+            // A late poll (a trigger rebuilt mid-landing) fires once: the repeats it missed count as this one.
+            next = repeatEvery > 0 ? next + repeatEvery * (Math.Floor((elapsed - next) / repeatEvery) + 1) : double.PositiveInfinity;
             return true;
         }
     }
