@@ -249,9 +249,10 @@ internal sealed partial class HostController
             if (Throttle("nomod", 20.0)) Chat(Fmt(Settings.MsgNoMod));
             return false;
         }
-        // Allow returns how many of this request fit under the round, quota and total limits. The
-        // list is cut to that many, keeping the earliest deaths.
-        int canRevive = limits.Allow(ids.Count, Settings.MaxRevivesPerRound.Value, Settings.MaxRevivesPerQuota.Value, Settings.MaxRevivesTotal.Value);
+        // Allow returns how many of this request fit under the round, quota and total limits, with
+        // the revives still waiting on their delay counted as taken. The list is cut to that many,
+        // keeping the earliest deaths.
+        int canRevive = limits.Allow(ids.Count + pendingIds.Count, Settings.MaxRevivesPerRound.Value, Settings.MaxRevivesPerQuota.Value, Settings.MaxRevivesTotal.Value) - pendingIds.Count;
         if (canRevive <= 0)
         {
             Plugin.Log.LogInfo($"Revive ({reason}) blocked by limits (round {limits.Round}, quota {limits.Quota}, total {limits.Total}).");
@@ -261,8 +262,7 @@ internal sealed partial class HostController
         ids = ids.Take(canRevive).ToList();
 
         double delay = Settings.ReviveDelaySeconds.Value;
-        // Limits are recorded only in Execute, so a queued revive counts only once it actually
-        // runs.
+        // Limits are recorded only in Execute, so a queued revive that is dropped is not counted.
         if (delay > 0)
         {
             pending.Add(new Pending { Ids = ids, At = Now + delay, Reason = reason });

@@ -111,9 +111,9 @@ internal sealed partial class HostController
             case StartCheck.PlayerCooldown: Chat(Fmt(Settings.MsgCooldown, "requester", senderName, "seconds", ((int)System.Math.Ceiling(cd)).ToString())); return;
             case StartCheck.RoundLimit: Chat(Fmt(Settings.MsgLimit, "requester", senderName)); return;
         }
-        // One revive is checked against the limits before a vote opens, so a vote is not held for
-        // a revive that limits would block.
-        if (limits.Allow(1, Settings.MaxRevivesPerRound.Value, Settings.MaxRevivesPerQuota.Value, Settings.MaxRevivesTotal.Value) <= 0)
+        // One revive, beside those waiting on their delay, is checked against the limits before a
+        // vote opens, so a vote is not held for a revive that limits would block.
+        if (limits.Allow(1 + pendingIds.Count, Settings.MaxRevivesPerRound.Value, Settings.MaxRevivesPerQuota.Value, Settings.MaxRevivesTotal.Value) <= pendingIds.Count)
         { Chat(Fmt(Settings.MsgLimit, "requester", senderName)); return; }
 
         // eligible voters

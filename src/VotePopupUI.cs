@@ -355,7 +355,7 @@ namespace QuotaRevive
                 // Draws just above the HUD, for example HUD order 5 gives 6.
                 if (hudCanvas != null) order = hudCanvas.sortingOrder + 1;
                 if (menuCanvas != null && menuCanvas.sortingOrder <= order && menuCanvas.renderMode == RenderMode.ScreenSpaceOverlay)
-                    order = Math.Max(order, menuCanvas.sortingOrder - 1);
+                    order = Math.Min(order, menuCanvas.sortingOrder - 1);
                 Plugin.DebugLog($"Popup canvas order {order} (hud {(hudCanvas ? hudCanvas.sortingOrder : -1)}, menu {(menuCanvas ? menuCanvas.sortingOrder : -1)})");
             }
             catch { }

@@ -221,6 +221,10 @@ namespace QuotaRevive.Tests
 
             Assert.Contains("The revive limit has been reached.", h.During("kill carol", "wait 1.5"));
             Assert.True(h.P("carol").isPlayerDead);
+
+            // A revive still counting down holds its place under the limit.
+            Assert.Contains("[chat] Reviving carol in 2s...", h.During("leave", "land", "wait 1.5"));
+            Assert.Contains("Revive (time) blocked by limits (round 0", h.During("kill bob", "wait 1"));
         }
 
         [Fact]
