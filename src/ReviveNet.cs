@@ -91,8 +91,7 @@ namespace QuotaRevive
                 // throws if the data doesn't fit.
                 using (var writer = new FastBufferWriter(128, Allocator.Temp))
                 {
-                    byte proto = Protocol;
-                    writer.WriteValueSafe(proto);
+                    writer.WriteValueSafe(Protocol);
                     writer.WriteValueSafe("1.0.0");
                     nm.CustomMessagingManager.SendNamedMessage(HelloMsg, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
                 }
@@ -146,8 +145,7 @@ namespace QuotaRevive
             if (nm == null || !nm.IsServer) return;
             using (var writer = new FastBufferWriter(32, Allocator.Temp))
             {
-                byte proto = Protocol;
-                writer.WriteValueSafe(proto);
+                writer.WriteValueSafe(Protocol);
                 writer.WriteValueSafe(skipDead);
                 writer.WriteValueSafe(reviveAllIfDead);
                 if (only.HasValue)
@@ -189,19 +187,16 @@ namespace QuotaRevive
             // bytes.
             using (var writer = new FastBufferWriter(64 + infos.Count * 32, Allocator.Temp))
             {
-                byte proto = Protocol;
-                writer.WriteValueSafe(proto);
-                int count = infos.Count;
+                writer.WriteValueSafe(Protocol);
                 // The count comes before the entries so the reader knows how many to read. Field
                 // order must match OnReviveMessage.
-                writer.WriteValueSafe(count);
+                writer.WriteValueSafe(infos.Count);
                 foreach (var info in infos)
                 {
-                    var i = info;
-                    writer.WriteValueSafe(i.PlayerId);
-                    writer.WriteValueSafe(i.Health);
-                    writer.WriteValueSafe(i.Stamina);
-                    writer.WriteValueSafe(i.Insanity);
+                    writer.WriteValueSafe(info.PlayerId);
+                    writer.WriteValueSafe(info.Health);
+                    writer.WriteValueSafe(info.Stamina);
+                    writer.WriteValueSafe(info.Insanity);
                 }
                 nm.CustomMessagingManager.SendNamedMessageToAll(ReviveMsg, writer, NetworkDelivery.ReliableSequenced);
             }
@@ -253,8 +248,7 @@ namespace QuotaRevive
                 if (nm == null || !nm.IsListening) return;   // not connected: nothing to answer / deliver
                 using (var writer = new FastBufferWriter(16, Allocator.Temp))
                 {
-                    byte proto = Protocol;
-                    writer.WriteValueSafe(proto);
+                    writer.WriteValueSafe(Protocol);
                     writer.WriteValueSafe(yes);
                     nm.CustomMessagingManager.SendNamedMessage(VoteMsg, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
                 }
@@ -287,8 +281,7 @@ namespace QuotaRevive
             // 4096 bytes leaves room for the result text and three label strings.
             using (var writer = new FastBufferWriter(4096, Allocator.Temp))
             {
-                byte proto = Protocol;
-                writer.WriteValueSafe(proto);
+                writer.WriteValueSafe(Protocol);
                 writer.WriteValueSafe(type);
                 writer.WriteValueSafe(passed);
                 // Null strings are written as empty, so the reader always gets a string.
