@@ -205,14 +205,14 @@ internal sealed partial class HostController
                 Yes = s.Yes, No = s.No, Needed = s.Needed, Eligible = s.Eligible,
                 MyVote = s.VoteOf(id), CanVote = s.IsEligible(id),
             };
-            ReviveNet.SendVoteState(p.OwnerClientId, 1, d, null, false);
+            ReviveNet.SendVoteState(p.OwnerClientId, ReviveNet.StateUpdate, d, null, false);
         }
     }
 
     private void BroadcastVoteResult(string text, bool passed)
     {
         foreach (ulong c in NetworkManager.Singleton.ConnectedClientsIds.ToList())
-            ReviveNet.SendVoteState(c, 2, null, text, passed);
+            ReviveNet.SendVoteState(c, ReviveNet.StateResult, null, text, passed);
     }
 
     private void TickVote()
