@@ -261,13 +261,13 @@ internal sealed partial class HostController
         }
         ids = ids.Take(canRevive).ToList();
 
-        double delay = Settings.ReviveDelaySeconds.Value;
+        int delay = Settings.ReviveDelaySeconds.Value;
         // Limits are recorded only in Execute, so a queued revive that is dropped is not counted.
         if (delay > 0)
         {
             pending.Add(new Pending { Ids = ids, At = Now + delay, Reason = reason });
             foreach (int id in ids) pendingIds.Add(id);
-            Chat(Fmt(Settings.MsgCountdown, "target", Names(ids), "seconds", ((int)delay).ToString()));
+            Chat(Fmt(Settings.MsgCountdown, "target", Names(ids), "seconds", delay.ToString()));
             return true;
         }
         return Execute(ids, reason);

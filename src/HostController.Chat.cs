@@ -103,8 +103,7 @@ internal sealed partial class HostController
             return;
         }
 
-        double cd;
-        switch (votes.CanStart(senderId, Now, Settings.VoteCooldown.Value, Settings.VotePerPlayerCooldown.Value, Settings.VoteMaxPerRound.Value, out cd))
+        switch (votes.CanStart(senderId, Now, Settings.VoteCooldown.Value, Settings.VotePerPlayerCooldown.Value, Settings.VoteMaxPerRound.Value, out double cd))
         {
             case StartCheck.AlreadyRunning: Chat(Fmt(Settings.MsgAlreadyRunning, "requester", senderName)); return;
             case StartCheck.GlobalCooldown:
@@ -117,7 +116,7 @@ internal sealed partial class HostController
         { Chat(Fmt(Settings.MsgLimit, "requester", senderName)); return; }
 
         // eligible voters
-        var voters = new System.Collections.Generic.List<int>();
+        var voters = new List<int>();
         foreach (PlayerControllerB p in present)
         {
             int pid = (int)p.playerClientId;

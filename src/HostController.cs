@@ -211,14 +211,13 @@ internal sealed partial class HostController : MonoBehaviour
 
     internal void OnSettingChanged(BepInEx.Configuration.ConfigEntryBase e)
     {
-        string section = e.Definition.Section;
         if (ReferenceEquals(e, Settings.Mode))
         {
             // leaving Vote mode mid-vote: tear it down
             if (votes.Active && Settings.Mode.Value != ReviveMode.Vote) CancelVote(announce: true);
             RebuildTimeTrigger();
         }
-        else if (section.StartsWith("2."))
+        else if (e.Definition.Section.StartsWith("2."))
         {
             RebuildTimeTrigger();
         }

@@ -462,9 +462,8 @@ namespace QuotaRevive
             colors.pressedColor = new Color(0.8f, 0.8f, 0.8f, 1f);
             colors.disabledColor = new Color(0.6f, 0.6f, 0.6f, 0.6f);
             button.colors = colors;
-            bool isYes = yes;
             // Errors are caught here so a failed cast is logged under the popup's own name.
-            button.onClick.AddListener(() => { try { Cast(isYes); } catch (Exception ex) { Plugin.Log.LogError("Popup click: " + ex); } });
+            button.onClick.AddListener(() => { try { Cast(yes); } catch (Exception ex) { Plugin.Log.LogError("Popup click: " + ex); } });
             label = NewText(name + "Label", rect, 24f, TextAlignmentOptions.Center);
             Anchor(label.rectTransform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
             label.color = TextColor;
