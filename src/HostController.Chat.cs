@@ -61,27 +61,27 @@ internal sealed partial class HostController
 
         // Dead players are matched first, so a name that fits exactly one dead player wins over
         // living players. Ambiguity among the dead is reported without looking at the living.
-        NameMatchResult m0 = NameMatcher.Match(args, dead.Select(p => new NameEntry((int)p.playerClientId, p.playerUsername)));
-        if (m0.Kind == MatchKind.Ambiguous) { ReportAmbiguous(senderName, args, m0); return; }
+        NameMatchResult deadMatch = NameMatcher.Match(args, dead.Select(p => new NameEntry((int)p.playerClientId, p.playerUsername)));
+        if (deadMatch.Kind == MatchKind.Ambiguous) { ReportAmbiguous(senderName, args, deadMatch); return; }
 
         int targetId;
-        if (m0.Kind == MatchKind.Single)
+        if (deadMatch.Kind == MatchKind.Single)
         {
-            targetId = m0.Id; // dead target -> vote, or force with host
+            targetId = deadMatch.Id; // dead target -> vote, or force with host
         }
         else
         {
             // If no dead player matches, all present players are searched, which allows a living
             // target.
-            NameMatchResult m1 = NameMatcher.Match(args, present.Select(p => new NameEntry((int)p.playerClientId, p.playerUsername)));
-            if (m1.Kind == MatchKind.Ambiguous) { ReportAmbiguous(senderName, args, m1); return; }
-            if (m1.Kind == MatchKind.None)
+            NameMatchResult presentMatch = NameMatcher.Match(args, present.Select(p => new NameEntry((int)p.playerClientId, p.playerUsername)));
+            if (presentMatch.Kind == MatchKind.Ambiguous) { ReportAmbiguous(senderName, args, presentMatch); return; }
+            if (presentMatch.Kind == MatchKind.None)
             {
                 Chat(Fmt(Settings.MsgNotFound, "requester", senderName, "target", args));
                 return;
             }
             // alive target: only allowed when the target need not be dead
-            targetId = m1.Id;
+            targetId = presentMatch.Id;
             if (Settings.VoteRequireTargetDead.Value) { Chat(Fmt(Settings.MsgNotDead, "requester", senderName, "target", NameOf(targetId))); return; }
         }
         string targetName = NameOf(targetId);

@@ -186,15 +186,15 @@ internal sealed partial class HostController : MonoBehaviour
         }
 
         // On the deadline day, fire the deadline trigger once per quota.
-        TimeOfDay tod2 = TimeOfDay.Instance;
+        TimeOfDay tod = TimeOfDay.Instance;
         // Floor(timeUntilDeadline / totalTime) is the number of whole days left; for example 900 /
         // 1000 floors to 0, which is the deadline day. The guard makes this fire once per quota,
         // even across several landings on that day.
-        if (Settings.Mode.Value == ReviveMode.AfterQuota && tod2 != null && tod2.totalTime > 0
-            && Mathf.Floor(tod2.timeUntilDeadline / tod2.totalTime) <= 0
-            && deadlineFiredForQuotaIndex != tod2.timesFulfilledQuota)
+        if (Settings.Mode.Value == ReviveMode.AfterQuota && tod != null && tod.totalTime > 0
+            && Mathf.Floor(tod.timeUntilDeadline / tod.totalTime) <= 0
+            && deadlineFiredForQuotaIndex != tod.timesFulfilledQuota)
         {
-            deadlineFiredForQuotaIndex = tod2.timesFulfilledQuota;
+            deadlineFiredForQuotaIndex = tod.timesFulfilledQuota;
             TriggerQuota(QuotaTrigger.DeadlineDay);
         }
     }
