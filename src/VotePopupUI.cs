@@ -122,7 +122,7 @@ namespace QuotaRevive
             catch (Exception ex) { Plugin.Log.LogError("Popup OnClose: " + ex); }
         }
 
-        /// <summary>Whether the patched chat input may swallow keystrokes while a popup vote is open.</summary>
+        /// <summary>Whether the patched emote handlers swallow the vote keys while a popup vote is open.</summary>
         internal static bool CapturesVoteKeys
         {
             get
